@@ -1,0 +1,8 @@
+namespace Rendario.Applications.Perseus.DispatcherInterfaces
+{
+    public enum RendarioService
+    {
+        StitchingService,
+        TileAcquisitionService
+    }
+}
