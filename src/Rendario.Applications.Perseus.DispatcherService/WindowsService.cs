@@ -320,6 +320,10 @@ namespace Rendario.Applications.Perseus.DispatcherService
                 catch
                 {
                     ((ClientBase<ITileAcquisitionService>)proxy.Outbound).Abort();
+                    if (retry >= 10)
+                    {
+                        throw;
+                    }
 
                     Thread.Sleep(2000);
                 }

@@ -5,9 +5,12 @@ using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceProcess;
 using System.Threading;
+using System.Threading.Tasks;
 using Rendario.Applications.Perseus.DispatcherInterfaces;
 using Rendario.Stitching.ServiceClient;
 using Rendario.TileAcquisition.ServiceClient;
@@ -146,6 +149,20 @@ namespace Rendario.Applications.Perseus.DispatcherService.Tests
         public void TileAcquisitionServiceAnswersAtTheReturnedAddress()
         {
             StartConsole();
+
+            // A program that holds the host's port keeps the host from starting, and answers no call.
+            TcpListener taken = new TcpListener(IPAddress.Loopback, new Uri(Setting("TileAcquisitionAddressTemplate").Replace("{0}", "")).Port);
+            taken.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            taken.Start();
+            Task.Run(() => { while (true) taken.AcceptTcpClient().Close(); });
+            try
+            {
+                Assert.Throws<FaultException>(() => Connect<IDispatcherService>(ServiceAddress).CreateRendarioService(RendarioService.TileAcquisitionService, " -y"));
+            }
+            finally
+            {
+                taken.Stop();
+            }
 
             string address = Connect<IDispatcherService>(ServiceAddress).CreateRendarioService(RendarioService.TileAcquisitionService, " -y");
             try
