@@ -150,8 +150,10 @@ namespace Rendario.Applications.Perseus.DispatcherService.Tests
         {
             StartConsole();
 
+            string template = Setting("TileAcquisitionAddressTemplate");
+
             // A program that holds the host's port keeps the host from starting, and answers no call.
-            TcpListener taken = new TcpListener(IPAddress.Loopback, new Uri(Setting("TileAcquisitionAddressTemplate").Replace("{0}", "")).Port);
+            TcpListener taken = new TcpListener(IPAddress.Loopback, new Uri(template.Replace("{0}", "")).Port);
             taken.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             taken.Start();
             Task.Run(() => { while (true) taken.AcceptTcpClient().Close(); });
@@ -167,7 +169,7 @@ namespace Rendario.Applications.Perseus.DispatcherService.Tests
             string address = Connect<IDispatcherService>(ServiceAddress).CreateRendarioService(RendarioService.TileAcquisitionService, " -y");
             try
             {
-                AssertMadeFromTemplate(Setting("TileAcquisitionAddressTemplate"), address);
+                AssertMadeFromTemplate(template, address);
                 Assert.EndsWith(address + " -y", new TileAcquisitionServiceProxy(address).Outbound.GetCurrentActivityDescription());
             }
             finally
