@@ -220,7 +220,7 @@ namespace Rendario.Applications.Perseus.DispatcherService
         {
             string assemblyFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            string stitchingServiceFolder = Path.Combine(assemblyFolder, ConfigurationManager.AppSettings["StitchingServiceHost"]);
+            string stitchingServiceHost = Path.Combine(assemblyFolder, ConfigurationManager.AppSettings["StitchingServiceHost"]);
             string stitchingServiceAddress = String.Format(ConfigurationManager.AppSettings["StitchingServiceAddressTemplate"], Guid.NewGuid());
 
             string arguments = stitchingServiceAddress;
@@ -242,7 +242,7 @@ namespace Rendario.Applications.Perseus.DispatcherService
             }
             arguments += cmdArguments;
 
-            Process.Start(stitchingServiceFolder, arguments);
+            Process.Start(stitchingServiceHost, arguments);
             Thread.Sleep(3000);
 
             // wait till service has started
@@ -284,13 +284,13 @@ namespace Rendario.Applications.Perseus.DispatcherService
         {
             string assemblyFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            string tileAcquisitionFolder = Path.Combine(assemblyFolder, ConfigurationManager.AppSettings["TileAcquisitionServiceHost"]);
+            string tileAcquisitionServiceHost = Path.Combine(assemblyFolder, ConfigurationManager.AppSettings["TileAcquisitionServiceHost"]);
             string tileAcquisitionAddress = String.Format(ConfigurationManager.AppSettings["TileAcquisitionAddressTemplate"], Guid.NewGuid());
 
             string arguments = tileAcquisitionAddress;
             arguments += cmdArguments;
 
-            ProcessStartInfo psi = new ProcessStartInfo(tileAcquisitionFolder, arguments)
+            ProcessStartInfo psi = new ProcessStartInfo(tileAcquisitionServiceHost, arguments)
             {
                 WindowStyle = ProcessWindowStyle.Hidden,
                 UseShellExecute = true
